@@ -207,3 +207,24 @@ static class ArgParser
         return d;
     }
 }
+
+// ENTRY POINT — Stream Dock starts: -port P -pluginUUID U -registerEvent E -info JSON
+static class Program
+{
+    public static async Task Main(string[] args)
+    {
+        var a = ArgParser.Parse(args);
+        var log = new Logger("MA2Telnet.log");
+        int.TryParse(a.GetValueOrDefault("-port", ""), out int port);
+        bool anyAuthorized = false;
+        try
+        {
+            using var info = JsonDocument.Parse(a.GetValueOrDefault("-info", "{}"));
+            if (info.RootElement.TryGetProperty("devices", out var devices) && devices.ValueKind == JsonValueKind.Array)
+                foreach (var d in devices.EnumerateArray())
+                    if (d.TryGetProperty("id", out var id) && id.ValueKind == JsonValueKind.String && HardwareAuth.IsAuthorizedDeviceId(id.GetString()!)) anyAuthorized = true;
+        }
+        catch (Exception ex) { log.Error("INFO", ex.Message); }
+        await new StreamDockHost(port, a.GetValueOrDefault("-pluginUUID", ""), a.GetValueOrDefault("-registerEvent", ""), log, anyAuthorized).RunAsync();
+    }
+}
