@@ -28,7 +28,7 @@ var actions = new ConcurrentDictionary<string, string>();
 var devices = new ConcurrentDictionary<string, string>();
 var inspectors = new ConcurrentDictionary<string, WebSocket>();
 var sendLock = new SemaphoreSlim(1, 1);
-var pluginSocket = new TaskCompletionSource<WebSocket>();
+var pluginSocket = new TaskCompletionSource<WebSocket>(TaskCreationOptions.RunContinuationsAsynchronously);
 
 async Task Send(WebSocket ws, string who, string json)
 {

@@ -76,7 +76,7 @@ sealed class FakeStreamDock : IDisposable
         var all = new List<JsonElement>();
         while (true)
         {
-            using var cts = new CancellationTokenSource(500);
+            using var cts = new CancellationTokenSource(1000);
             try { all.Add(await _received.Reader.ReadAsync(cts.Token)); }
             catch (OperationCanceledException) { return all; }
         }
