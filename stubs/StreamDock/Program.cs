@@ -54,9 +54,9 @@ void Remember(JsonNode m)
     if (m["device"] is JsonValue d) devices[context] = (string)d!;
 }
 
-async Task<string?> Receive(WebSocket ws)
+async Task<string?> Receive(WebSocket ws, byte[] buf)
 {
-    var buf = new byte[64 * 1024]; var sb = new StringBuilder();
+    var sb = new StringBuilder();
     try
     {
         WebSocketReceiveResult r;
@@ -68,14 +68,15 @@ async Task<string?> Receive(WebSocket ws)
 
 async Task Serve(WebSocket ws)
 {
-    var first = await Receive(ws); if (first == null) return;
+    var buf = new byte[64 * 1024];
+    var first = await Receive(ws, buf); if (first == null) return;
     var reg = JsonNode.Parse(first)!;
     var uuid = (string?)reg["uuid"] ?? "";
     bool isInspector = (string?)reg["event"] == "registerPropertyInspector";
     var who = isInspector ? "pi:" + uuid : "plugin";
     Console.WriteLine($"<- {who} {first}");
     if (isInspector) inspectors[uuid] = ws; else pluginSocket.TrySetResult(ws);
-    for (var json = await Receive(ws); json != null; json = await Receive(ws))
+    for (var json = await Receive(ws, buf); json != null; json = await Receive(ws, buf))
     {
         Console.WriteLine($"<- {who} {json}");
         var m = JsonNode.Parse(json)!;

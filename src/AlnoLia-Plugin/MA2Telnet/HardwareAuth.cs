@@ -9,7 +9,6 @@ internal static class HardwareAuth
 
     public static bool IsAuthorizedDeviceId(string deviceId)
     {
-        var id = (deviceId ?? "").Trim();
-        return id.Length > 0 && AuthorizedDeviceIds.Contains(id);
+        return AuthorizedDeviceIds.Contains((deviceId ?? "").Trim());
     }
 }
