@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
@@ -16,12 +17,13 @@ internal sealed class StreamDockHost
     private readonly string? _iconDialDisconnectedDataUrl;
 
     private ClientWebSocket? _ws;
+    private readonly SemaphoreSlim _sendLock = new(1, 1);
 
-    private readonly Dictionary<string, Ma2Settings> _settingsByContext = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Dictionary<string, string> _actionByContext = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Dictionary<string, string> _deviceIdByContext = new(StringComparer.OrdinalIgnoreCase);
+    private readonly ConcurrentDictionary<string, Ma2Settings> _settingsByContext = new(StringComparer.OrdinalIgnoreCase);
+    private readonly ConcurrentDictionary<string, string> _actionByContext = new(StringComparer.OrdinalIgnoreCase);
+    private readonly ConcurrentDictionary<string, string> _deviceIdByContext = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, long> _lastAlertTickByContext = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Dictionary<string, long> _lastRotateTickByContext = new(StringComparer.OrdinalIgnoreCase);
+    private readonly ConcurrentDictionary<string, long> _lastRotateTickByContext = new(StringComparer.OrdinalIgnoreCase);
     private const int AlertDebounceMs = 700;
     private readonly bool _anyAuthorizedConnected;
 
@@ -1050,23 +1052,30 @@ internal sealed class StreamDockHost
 
     private async void SendState(string context, string msg = "")
     {
-        var locked = IsLockedForContext(context);
-        var connected = !locked && IsSharedConnected();
-
-        await SendAsync(new
+        try
         {
-            @event = "sendToPropertyInspector",
-            context = context,
-            payload = new
-            {
-                locked = locked,
-                connected = connected,
-                msg = msg,
-                ok = true
-            }
-        });
+            var locked = IsLockedForContext(context);
+            var connected = !locked && IsSharedConnected();
 
-        await UpdateActionIcon(context);
+            await SendAsync(new
+            {
+                @event = "sendToPropertyInspector",
+                context = context,
+                payload = new
+                {
+                    locked = locked,
+                    connected = connected,
+                    msg = msg,
+                    ok = true
+                }
+            });
+
+            await UpdateActionIcon(context);
+        }
+        catch (Exception ex)
+        {
+            _log.Error("STATE", ex.Message);
+        }
     }
 
     private void BroadcastState(string msg = "")
@@ -1162,7 +1171,15 @@ internal sealed class StreamDockHost
 
         var json = JsonSerializer.Serialize(obj);
         var bytes = Encoding.UTF8.GetBytes(json);
-        await _ws.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, CancellationToken.None);
+        await _sendLock.WaitAsync();
+        try
+        {
+            await _ws.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, CancellationToken.None);
+        }
+        finally
+        {
+            _sendLock.Release();
+        }
     }
 
     private static async Task<string?> ReceiveTextAsync(ClientWebSocket ws, byte[] buf)
