@@ -784,7 +784,7 @@ internal sealed class StreamDockHost
             if (!await SendHiddenAsync(c,
                 $"Unlock Plugin {CleanerPluginSlot}",
                 "AlnoLia N3 Conectado!!!",
-                FeedbackQuickFlushLines)) return false;
+                40)) return false;
 
             if (!await SendHiddenAsync(c,
                 $"Delete Plugin {CleanerPluginSlot} /nc",
@@ -794,7 +794,7 @@ internal sealed class StreamDockHost
             if (!await SendHiddenAsync(c,
                 $"Unlock Plugin {_currentPluginSlot}",
                 "AlnoLia N3 Conectado!!!",
-                FeedbackQuickFlushLines)) return false;
+                40)) return false;
 
             if (!await SendHiddenAsync(c,
                 $"Delete Plugin {_currentPluginSlot} /nc",
@@ -835,7 +835,7 @@ internal sealed class StreamDockHost
                 80)) return false;
 
             await c.SendLineAsync(BuildFeedbackLoopCommand("AlnoLia N3 Conectado!!!", FeedbackFlushLines));
-            await Task.Delay(MaxStepsPerCommand);
+            await Task.Delay(100);
 
             return true;
         }
@@ -866,7 +866,7 @@ internal sealed class StreamDockHost
                 await SendHiddenAsync(_sharedConnection,
                     $"Unlock Plugin {_currentPluginSlot}",
                     "AlnoLia N3 Desconectado!!!",
-                    FeedbackQuickFlushLines);
+                    40);
 
                 await SendHiddenAsync(_sharedConnection,
                     $"Delete Plugin {_currentPluginSlot} /nc",
@@ -877,7 +877,7 @@ internal sealed class StreamDockHost
             await SendHiddenAsync(_sharedConnection,
                 $"Unlock Plugin {CleanerPluginSlot}",
                 "AlnoLia N3 Desconectado!!!",
-                FeedbackQuickFlushLines);
+                40);
 
             await SendHiddenAsync(_sharedConnection,
                 $"Delete Plugin {CleanerPluginSlot} /nc",
@@ -885,7 +885,7 @@ internal sealed class StreamDockHost
                 60);
 
             await _sharedConnection.SendLineAsync(BuildFeedbackLoopCommand("AlnoLia N3 Desconectado!!!", FeedbackFlushLines));
-            await Task.Delay(MaxStepsPerCommand);
+            await Task.Delay(100);
         }
         catch (Exception ex)
         {
